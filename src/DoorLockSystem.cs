@@ -161,6 +161,8 @@ namespace DoorLockSystem
 
             lock (settings)
             {
+                // A prisoner this door has not met yet is registered as known and denied.
+                settings.EnsureDefaultForPawn(pawn, category);
                 allowed = settings.IsAllowedForDecision(pawn, category);
             }
 
