@@ -121,8 +121,9 @@ static class Program
                 }
                 break;
             case "click":
-                int nth = int.TryParse(words[1], out int n) ? n : 1;
-                string text = string.Join(" ", words.Skip(nth == 1 && n == 0 ? 1 : 2));
+                bool numbered = int.TryParse(words[1], out int nth);
+                string text = string.Join(" ", words.Skip(numbered ? 2 : 1));
+                nth = numbered ? nth : 1;
                 DrawnItem item = Widgets.Drawn.Where(drawn => drawn.Text != null && drawn.Text.Contains(text)).Skip(nth - 1).FirstOrDefault()
                     ?? throw new ArgumentException($"no drawn label '{text}' number {nth}");
                 InspectTabBase shown = ((Building_Door)Find.Selector.SingleSelectedThing).def.inspectorTabsResolved.First(t => t.IsVisible);
