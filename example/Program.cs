@@ -1,7 +1,8 @@
 /*
  * Plays the game's part for DoorLockSystem on the stand-in in stubs/: loads the mod, makes one map,
  * then runs a script of commands (a file named on the command line, or standard input), one a line.
- * See sample.txt for every command; `click [N] TEXT` clicks the Nth drawn label that holds TEXT.
+ * See sample.txt for every command; `click [N] TEXT` clicks the Nth drawn label that holds TEXT, and
+ * `scroll [N] TEXT` turns the mouse wheel one notch down over the scroll view that holds that label.
  */
 using System;
 using System.Collections.Generic;
@@ -69,7 +70,7 @@ static class Program
             {
                 Run(words);
             }
-            catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is IndexOutOfRangeException)
+            catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is IndexOutOfRangeException || ex is IOException)
             {
                 Console.WriteLine("error: " + ex.Message);
             }
@@ -121,14 +122,30 @@ static class Program
                 }
                 break;
             case "click":
+            case "scroll":
                 bool numbered = int.TryParse(words[1], out int nth);
                 string text = string.Join(" ", words.Skip(numbered ? 2 : 1));
                 nth = numbered ? nth : 1;
                 DrawnItem item = Widgets.Drawn.Where(drawn => drawn.Text != null && drawn.Text.Contains(text)).Skip(nth - 1).FirstOrDefault()
                     ?? throw new ArgumentException($"no drawn label '{text}' number {nth}");
                 InspectTabBase shown = ((Building_Door)Find.Selector.SingleSelectedThing).def.inspectorTabsResolved.First(t => t.IsVisible);
-                Widgets.Click = item.Rect.center;
+                if (words[0] == "click")
+                {
+                    Widgets.Click = item.Rect.center;
+                }
+                else
+                {
+                    Widgets.Wheel = item.View.center;
+                }
+
                 shown.DoTabGUI();
+                if (Widgets.Click != null || Widgets.Wheel != null)
+                {
+                    Widgets.Click = null;
+                    Widgets.Wheel = null;
+                    throw new ArgumentException($"nothing on the screen took the {words[0]} on '{text}'");
+                }
+
                 Draw(shown);
                 break;
             case "tick":

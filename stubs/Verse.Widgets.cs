@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's immediate-mode drawing (Verse.Widgets and Text), not the game: it draws
  * nothing, records each label and checkbox drawn with its rect, and takes one mouse click at a point,
- * which the first button, invisible button or checkbox under it takes.
+ * which the first button, invisible button or checkbox under it takes, and one mouse wheel turn, which
+ * scrolls the first scroll view under it.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -28,6 +29,9 @@ namespace Verse
         public Rect Rect;
         public string Text;
         public bool? Checked;
+
+        /// <summary>The outer rect of the scroll view the item is drawn in, or of the whole screen.</summary>
+        public Rect View;
     }
 
     public static class Widgets
@@ -36,6 +40,9 @@ namespace Verse
 
         /// <summary>A pending mouse click in window coordinates.</summary>
         public static Vector2? Click;
+
+        /// <summary>A pending turn of the mouse wheel, one notch down, at a point in window coordinates.</summary>
+        public static Vector2? Wheel;
 
         private static Vector2 offset = Vector2.zero;
         private static Rect clip = new Rect(-1e6f, -1e6f, 2e6f, 2e6f);
@@ -48,7 +55,7 @@ namespace Verse
             Rect windowRect = ToWindow(rect);
             if (windowRect.Overlaps(clip))
             {
-                Drawn.Add(new DrawnItem { Rect = windowRect, Text = text, Checked = isChecked });
+                Drawn.Add(new DrawnItem { Rect = windowRect, Text = text, Checked = isChecked, View = clip });
             }
         }
 
@@ -90,6 +97,16 @@ namespace Verse
         public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect)
         {
             scrollViews.Push(new KeyValuePair<Vector2, Rect>(offset, clip));
+            if (Wheel is Vector2 point && clip.Contains(point) && ToWindow(outRect).Contains(point))
+            {
+                // One notch scrolls 60 px.
+                scrollPosition.y += 60f;
+                Wheel = null;
+            }
+
+            // Never past either end of the content, as it stands this frame.
+            scrollPosition.y = Mathf.Max(0f, Mathf.Min(scrollPosition.y, viewRect.height - outRect.height));
+
             clip = ToWindow(outRect);
             offset = new Vector2(clip.x - scrollPosition.x, clip.y - scrollPosition.y);
         }

@@ -397,12 +397,11 @@ namespace Verse
 
         protected abstract void FillTab();
 
-        /// <summary>One frame of the tab: what it draws lands in Widgets.Drawn; a click nothing took is dropped.</summary>
+        /// <summary>One frame of the tab: what it draws lands in Widgets.Drawn; a click or wheel turn nothing took stays pending.</summary>
         public void DoTabGUI()
         {
             Widgets.Drawn.Clear();
             FillTab();
-            Widgets.Click = null;
         }
     }
 

@@ -97,11 +97,12 @@ namespace DoorLockSystem.Tests
             return tab;
         }
 
-        /// <summary>Clicks the first label drawn that holds text, in a new frame of the tab.</summary>
+        /// <summary>Clicks the first label drawn that holds text, in a new frame of the tab, which must take it.</summary>
         public static void Click(InspectTabBase tab, string text)
         {
             Widgets.Click = Widgets.Drawn.First(item => item.Text != null && item.Text.Contains(text)).Rect.center;
             tab.DoTabGUI();
+            Assert.Null(Widgets.Click);
         }
 
         public static void Tick(int ticks)

@@ -103,6 +103,24 @@ namespace DoorLockSystem.Tests
         }
 
         [Fact]
+        public void AccessScreen_WheelBringsTheLastPawnOfALongGroupIntoReach()
+        {
+            Map map = new Map();
+            Building_Door door = Game.Door(map);
+            Pawn first = Game.Pawn(map, "colonist");
+            Game.Pawn(map, "colonist");
+            Game.Pawn(map, "colonist");
+            Pawn last = Game.Pawn(map, "colonist");
+
+            InspectTabBase tab = Game.DrawTab(door);
+            Assert.DoesNotContain(Widgets.Drawn, item => item.Text != null && item.Text.Contains("#" + last.thingIDNumber));
+            Widgets.Wheel = Widgets.Drawn.First(item => item.Text != null && item.Text.Contains("#" + first.thingIDNumber)).View.center;
+            tab.DoTabGUI();
+            Game.Click(tab, "#" + last.thingIDNumber);
+            Assert.False(door.PawnCanOpen(last));
+        }
+
+        [Fact]
         public void Saving_BringsEachDoorsSettingsBack()
         {
             Map map = new Map();
