@@ -59,9 +59,11 @@ namespace Verse
             }
         }
 
+        private static bool Under(Rect rect, Vector2 point) => clip.Contains(point) && ToWindow(rect).Contains(point);
+
         private static bool Clicked(Rect rect)
         {
-            if (Click is Vector2 point && clip.Contains(point) && ToWindow(rect).Contains(point))
+            if (Click is Vector2 point && Under(rect, point))
             {
                 Click = null;
                 return true;
@@ -97,7 +99,7 @@ namespace Verse
         public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect)
         {
             scrollViews.Push(new KeyValuePair<Vector2, Rect>(offset, clip));
-            if (Wheel is Vector2 point && clip.Contains(point) && ToWindow(outRect).Contains(point))
+            if (Wheel is Vector2 point && Under(outRect, point))
             {
                 // One notch scrolls 60 px.
                 scrollPosition.y += 60f;

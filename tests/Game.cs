@@ -97,10 +97,13 @@ namespace DoorLockSystem.Tests
             return tab;
         }
 
+        /// <summary>The first label drawn in the last frame that holds text, or null.</summary>
+        public static DrawnItem Label(string text) => Widgets.Drawn.FirstOrDefault(item => item.Text != null && item.Text.Contains(text));
+
         /// <summary>Clicks the first label drawn that holds text, in a new frame of the tab, which must take it.</summary>
         public static void Click(InspectTabBase tab, string text)
         {
-            Widgets.Click = Widgets.Drawn.First(item => item.Text != null && item.Text.Contains(text)).Rect.center;
+            Widgets.Click = Label(text).Rect.center;
             tab.DoTabGUI();
             Assert.Null(Widgets.Click);
         }

@@ -113,8 +113,8 @@ namespace DoorLockSystem.Tests
             Pawn last = Game.Pawn(map, "colonist");
 
             InspectTabBase tab = Game.DrawTab(door);
-            Assert.DoesNotContain(Widgets.Drawn, item => item.Text != null && item.Text.Contains("#" + last.thingIDNumber));
-            Widgets.Wheel = Widgets.Drawn.First(item => item.Text != null && item.Text.Contains("#" + first.thingIDNumber)).View.center;
+            Assert.Null(Game.Label("#" + last.thingIDNumber));
+            Widgets.Wheel = Game.Label("#" + first.thingIDNumber).View.center;
             tab.DoTabGUI();
             Game.Click(tab, "#" + last.thingIDNumber);
             Assert.False(door.PawnCanOpen(last));
