@@ -92,7 +92,6 @@ public class DoorLockAccessSettings : IExposable
 		{
 			KnownPrisonerChildIds = new List<int>();
 		}
-		AllowOverrideVanilla = true;
 		if (DisabledSlaveAdultIds == null)
 		{
 			DisabledSlaveAdultIds = new List<int>();

@@ -64,7 +64,7 @@ namespace DoorLockSystem
                 // For example, a message queued at tick 1000 blocks the same pawn until tick 1090,
                 // since at tick 1089 the difference 89 is still under 90.
                 if (LastMessageTickByPawn.TryGetValue(pawnId, out int lastTick)
-                    && currentTick - lastTick < MessageCooldownTicks)
+                    && currentTick >= lastTick && currentTick - lastTick < MessageCooldownTicks)
                 {
                     return;
                 }

@@ -127,6 +127,7 @@ namespace DoorLockSystem.Tests
             Building_Door door = Game.Door(map);
             DoorLockAccessSettings settings = Game.Settings(door);
             settings.AllowVisitors = false;
+            settings.AllowOverrideVanilla = false;
             settings.DisabledColonistAdultIds.Add(7);
             settings.KnownPrisonerChildIds.Add(8);
             string file = Path.GetTempFileName();
@@ -142,6 +143,7 @@ namespace DoorLockSystem.Tests
             DoorLockAccessSettings back = loaded.GetComponent<DoorLockMapComponent>().GetDoorLockSettings(door);
             Assert.False(back.AllowVisitors);
             Assert.True(back.AllowVisitorChildren);
+            Assert.False(back.AllowOverrideVanilla);
             Assert.Equal(new[] { 7 }, back.DisabledColonistAdultIds);
             Assert.Equal(new[] { 8 }, back.KnownPrisonerChildIds);
         }
