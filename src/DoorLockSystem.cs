@@ -15,9 +15,6 @@ using Verse;
 
 namespace DoorLockSystem
 {
-    // =========================================================
-    // 1. MOD 主类
-    // =========================================================
     public class DoorLockSystemMod : Mod
     {
         /// <summary>
@@ -39,9 +36,6 @@ namespace DoorLockSystem
         }
     }
 
-    // =========================================================
-    // 2. 数据类与枚举
-    // =========================================================
     public enum DoorLockAccessCategory
     {
         /// <summary>
@@ -59,10 +53,6 @@ namespace DoorLockSystem
         Mechanoid,
         Animal
     }
-
-    // =========================================================
-    // 3. 核心逻辑组件
-    // =========================================================
 
     public static class DoorLockUtility
     {
