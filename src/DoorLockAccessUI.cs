@@ -665,10 +665,9 @@ namespace DoorLockSystem
                 }
 
                 // Partial uses the reflected texture when one was found.
-                Texture2D partialTexture = CheckboxPartialTex;
-                if (partialTexture != null)
+                if (CheckboxPartialTex != null)
                 {
-                    GUI.DrawTexture(rect, partialTexture);
+                    GUI.DrawTexture(rect, CheckboxPartialTex);
                     return;
                 }
 

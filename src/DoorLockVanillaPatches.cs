@@ -37,7 +37,6 @@ namespace DoorLockSystem
                 return;
             }
 
-            bool vanillaResult = __result;
             // When there is no decision, for example for a hostile pawn or a non-player animal,
             // the vanilla result stays untouched.
             if (!DoorLockUtility.TryGetDoorLockDecision(p, __instance, out bool allowed, out bool allowOverrideVanilla))
@@ -62,7 +61,6 @@ namespace DoorLockSystem
                 }
 
                 // An allowed animal keeps the vanilla answer rather than being forced through.
-                __result = vanillaResult;
                 return;
             }
 
